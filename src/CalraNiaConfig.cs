@@ -209,4 +209,12 @@ namespace CalraNia
         CreateFormat      = 20000,   /* calraNia-KEY=20000 [$MELTATIX_PROGNAME] Create Valid Format result= reason= */ 
         InsertBinary      = 20001    /* calraNia-KEY=20001 Insert new Binary Name == ,Offset == ,Size == ,Date YYYYMMDD */
     }
+    //////////////////////////////////////////////////////////////////////
+    public static class CalraNiaMessNo
+    {
+        public const int EG_INSTANCE_RECORD_FORMAT = (int)SDBMsgNo.CreateFormat;             /* 記錄格式登錄 */
+        public const int EG_COLLECTOR_POST         = (int)SDBMsgNo.InsertBinary;             /* 收集資料寫入 */
+        public const int EG_COLLECTOR_START_REQ    = RTedge.edge_FW.EG_COLLECTOR_START_REQ;  /* 收集器啟動要求 */
+        public const int EG_COLLECTOR_STOP_REQ     = RTedge.edge_FW.EG_COLLECTOR_STOP_REQ;   /* 收集器停止要求 */
+    }
 }
