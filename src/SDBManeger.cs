@@ -761,6 +761,7 @@ namespace CalraNia
 
             CloseFile(CloseFileFactor.ExitContainer);
             m_EgApi.EgFinalize();            
+            GC.SuppressFinalize(this);  //-- 終了時のファイナライザで再実行しない
             Environment.Exit(0);    //-- exeで強制終了
             return edge_FW.EG_RET_OK;
         }
