@@ -37,12 +37,13 @@ namespace EgSDAT.Tests
                 Func<string, string> fnRead = srTag =>
                 {
                     process.StandardInput.WriteLine("read " + srTag);
-                    return process.StandardOutput.ReadLine().Substring(srTag.Length + " = ".Length);
+                    return process.StandardOutput.ReadLine().Replace(srTag + " = ", "");
                 };
 
-                // a record follows the header (32) and the format entry (41)
+                // a record follows the header (32) and the format entry (41); "unknown tag" until the service made it
                 Stopwatch stopwatch = Stopwatch.StartNew();
-                while (32 + 41 >= uint.Parse(fnRead("SERVICE.EgSDAT.AddPointer")))
+                uint dwAddPointer;
+                while (!uint.TryParse(fnRead("SERVICE.EgSDAT.AddPointer"), out dwAddPointer) || 32 + 41 >= dwAddPointer)
                 {
                     Assert.True(stopwatch.ElapsedMilliseconds < 15000, "no record stored");
                     Thread.Sleep(100);
