@@ -231,7 +231,7 @@ namespace EgSDAT.Tests
 
             Send(103, new byte[0]);
             WaitFor(() => false == (bool)Tag(".Run"));
-            Thread.Sleep(300);
+            Thread.Sleep(500);      // posts already under way
             object obAddPointer = Tag(".AddPointer");
             Thread.Sleep(500);
             Assert.Equal(obAddPointer, Tag(".AddPointer"));
