@@ -169,13 +169,17 @@ namespace RTedge
 
         //////////////////////////////////////////////////////////////////////
         // datasets: a tag's offset is the sum of the sizes of the tags before it
-        private int DatasetLink(string srDataset, int inIndex, ref TDSLINK stLink)
+        /// <summary>
+        /// The tag after srPrevious (the first for null).
+        /// </summary>
+        private int DatasetLink(string srDataset, string srPrevious, ref TDSLINK stLink)
         {
             List<string> lsTags;
             lock (s_Datasets)
             {
                 if (!s_Datasets.TryGetValue(srDataset, out lsTags)) return 1;
             }
+            int inIndex = (null == srPrevious) ? 0 : lsTags.IndexOf(srPrevious) + 1;
             if (inIndex >= lsTags.Count)
             {
                 stLink.pTagName = "";
@@ -194,16 +198,11 @@ namespace RTedge
         }
         public int EgDatasetGetFirst(string srDataset, ref TDSLINK stLink)
         {
-            return DatasetLink(srDataset, 0, ref stLink);
+            return DatasetLink(srDataset, null, ref stLink);
         }
         public int EgDatasetGetNext(string srDataset, ref TDSLINK stLink)
         {
-            List<string> lsTags;
-            lock (s_Datasets)
-            {
-                if (!s_Datasets.TryGetValue(srDataset, out lsTags)) return 1;
-            }
-            return DatasetLink(srDataset, lsTags.IndexOf(stLink.pTagName) + 1, ref stLink);
+            return DatasetLink(srDataset, stLink.pTagName, ref stLink);
         }
         public uint EgMakeAddress(ushort woOffset, short shSize)
         {
