@@ -53,11 +53,11 @@ namespace EgSDAT.Tests
             string srConfig = Path.Combine(m_srDir, m_srName + ".conf");
             Directory.CreateDirectory(m_srDir);
             File.WriteAllText(srConfig, (srSettings + "\n"
-                + "service N N.MBOX\n"
-                + "tag N.V1 double 1.5\n"
-                + "tag N.V2 int 7\n"
-                + "dataset N.DS N.V1 N.V2\n"
-                + "collector N.CLCT N.DS " + inPeriod + "\n").Replace("STORE", m_srStore).Replace("N", m_srName));
+                + "service {N} {N}.MBOX\n"
+                + "tag {N}.V1 double 1.5\n"
+                + "tag {N}.V2 int 7\n"
+                + "dataset {N}.DS {N}.V1 {N}.V2\n"
+                + "collector {N}.CLCT {N}.DS " + inPeriod + "\n").Replace("{STORE}", m_srStore).Replace("{N}", m_srName));
             Environment.SetEnvironmentVariable("RTEDGE_CONFIG", srConfig);
 
             SDBManeger clSDBManeger = new SDBManeger("EgSDAT");
@@ -72,8 +72,8 @@ namespace EgSDAT.Tests
             }
             return clSDBManeger;
         }
-        private const string IoTags = "tag SERVICE.N.Status byte 0\ntag SERVICE.N.Run bool false\ntag SERVICE.N.Error bool false\ntag SERVICE.N.Live uint 0\n";
-        private const string Settings = IoTags + "tag SERVICE.N.StorePath string x STORE\ntag SERVICE.N.FragmentSize long 1024\ntag SERVICE.N.CapacitySize long 2048\n";
+        private const string IoTags = "tag SERVICE.{N}.Status byte 0\ntag SERVICE.{N}.Run bool false\ntag SERVICE.{N}.Error bool false\ntag SERVICE.{N}.Live uint 0\n";
+        private const string Settings = IoTags + "tag SERVICE.{N}.StorePath string x {STORE}\ntag SERVICE.{N}.FragmentSize long 1024\ntag SERVICE.{N}.CapacitySize long 2048\n";
 
         private object Tag(string srTag)
         {
@@ -151,7 +151,7 @@ namespace EgSDAT.Tests
         [Fact]
         public void InitEdge_raises_the_sizes_and_enables_the_service()
         {
-            Assert.Equal(0, Start(IoTags + "tag SERVICE.N.StorePath string x STORE\ntag SERVICE.N.FragmentSize long 100\ntag SERVICE.N.CapacitySize long 1500", boOpen: false).InitEdge());
+            Assert.Equal(0, Start(IoTags + "tag SERVICE.{N}.StorePath string x {STORE}\ntag SERVICE.{N}.FragmentSize long 100\ntag SERVICE.{N}.CapacitySize long 1500", boOpen: false).InitEdge());
 
             Assert.Equal(edge_FW.ENABLE, Tag(".Status"));
             Assert.Equal(1024L, Tag(".FragmentSize"));
@@ -167,7 +167,7 @@ namespace EgSDAT.Tests
         [Fact]
         public void InitEdge_creates_absent_settings_with_their_defaults()
         {
-            SDBManeger clSDBManeger = Start(IoTags + "tag SERVICE.N.AutoRun bool false", boOpen: false);
+            SDBManeger clSDBManeger = Start(IoTags + "tag SERVICE.{N}.AutoRun bool false", boOpen: false);
             Assert.Equal(0, clSDBManeger.InitEdge());
 
             Assert.False(clSDBManeger.fnGetAutoRun());
@@ -179,7 +179,7 @@ namespace EgSDAT.Tests
         [Fact]
         public void InitEdge_without_an_IO_tag_answers_minus_2()
         {
-            SDBManeger clSDBManeger = Start(Settings.Replace("tag SERVICE.N.Live uint 0\n", ""), boOpen: false);
+            SDBManeger clSDBManeger = Start(Settings.Replace("tag SERVICE.{N}.Live uint 0\n", ""), boOpen: false);
 
             Assert.Equal(-2, clSDBManeger.InitEdge());
             Assert.Equal(-2, clSDBManeger.fnGetLastErr());
