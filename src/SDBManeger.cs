@@ -1212,9 +1212,9 @@ namespace CalraNia
             woDataSize ++; // Number(NumTags)
             //-- sz_TagResult, sz_TagFormat
             woDataSize ++; // Length Byte
-            woDataSize += (ushort)szTag_Result.Length;
+            woDataSize += (ushort)Encoding.GetEncoding("Shift_JIS").GetByteCount(szTag_Result);
             woDataSize ++; // Length Byte
-            woDataSize += (ushort)szTag_Format.Length;
+            woDataSize += (ushort)Encoding.GetEncoding("Shift_JIS").GetByteCount(szTag_Format);
 
             //-- Dataset
             edge_API.TDSLINK stDsLink = new edge_API.TDSLINK();
@@ -1229,7 +1229,7 @@ namespace CalraNia
                 m_lsTagName.Add(stDsLink.pTagName);
                 m_lsTagOffs.Add(stDsLink.offset);
                 woDataSize++; // Length Byte
-                woDataSize += (ushort)stDsLink.pTagName.Length;
+                woDataSize += (ushort)Encoding.GetEncoding("Shift_JIS").GetByteCount(stDsLink.pTagName);
                 //-- Size
                 object obSize = new object();
                 m_EgApi.EgTagGetProperty(stDsLink.pTagName, edge_API.TAG_PROP_SIZE, ref obSize);
@@ -1248,7 +1248,7 @@ namespace CalraNia
                     m_lsTagName.Add(stDsLink.pTagName);
                     m_lsTagOffs.Add(stDsLink.offset);
                     woDataSize++; // Length Byte
-                    woDataSize += (ushort)stDsLink.pTagName.Length;
+                    woDataSize += (ushort)Encoding.GetEncoding("Shift_JIS").GetByteCount(stDsLink.pTagName);
                     //-- Size
                     obSize = new object();
                     m_EgApi.EgTagGetProperty(stDsLink.pTagName, edge_API.TAG_PROP_SIZE, ref obSize);
@@ -1274,20 +1274,20 @@ namespace CalraNia
 
             bySendBuf[woOffset] = (byte)(2 + m_lsTagName.Count);
             woOffset++;
-            bySendBuf[woOffset] = (byte)szTag_Result.Length;
+            bySendBuf[woOffset] = (byte)Encoding.GetEncoding("Shift_JIS").GetByteCount(szTag_Result);
             woOffset++;
-            Array.Copy(Encoding.GetEncoding("Shift_JIS").GetBytes(szTag_Result), 0, bySendBuf, woOffset, szTag_Result.Length);
-            woOffset += (byte)szTag_Result.Length;
-            bySendBuf[woOffset] = (byte)szTag_Format.Length;
+            Array.Copy(Encoding.GetEncoding("Shift_JIS").GetBytes(szTag_Result), 0, bySendBuf, woOffset, Encoding.GetEncoding("Shift_JIS").GetByteCount(szTag_Result));
+            woOffset += (byte)Encoding.GetEncoding("Shift_JIS").GetByteCount(szTag_Result);
+            bySendBuf[woOffset] = (byte)Encoding.GetEncoding("Shift_JIS").GetByteCount(szTag_Format);
             woOffset++;
-            Array.Copy(Encoding.GetEncoding("Shift_JIS").GetBytes(szTag_Format), 0, bySendBuf, woOffset, szTag_Format.Length);
-            woOffset += (byte)szTag_Format.Length;
+            Array.Copy(Encoding.GetEncoding("Shift_JIS").GetBytes(szTag_Format), 0, bySendBuf, woOffset, Encoding.GetEncoding("Shift_JIS").GetByteCount(szTag_Format));
+            woOffset += (byte)Encoding.GetEncoding("Shift_JIS").GetByteCount(szTag_Format);
             for (int inCount = 0; inCount < m_lsTagName.Count; inCount++)
             {
-                bySendBuf[woOffset] = (byte)m_lsTagName[inCount].Length;
+                bySendBuf[woOffset] = (byte)Encoding.GetEncoding("Shift_JIS").GetByteCount(m_lsTagName[inCount]);
                 woOffset++;
-                Array.Copy(Encoding.GetEncoding("Shift_JIS").GetBytes(m_lsTagName[inCount]), 0, bySendBuf, woOffset, m_lsTagName[inCount].Length);
-                woOffset += (byte)m_lsTagName[inCount].Length;
+                Array.Copy(Encoding.GetEncoding("Shift_JIS").GetBytes(m_lsTagName[inCount]), 0, bySendBuf, woOffset, Encoding.GetEncoding("Shift_JIS").GetByteCount(m_lsTagName[inCount]));
+                woOffset += (byte)Encoding.GetEncoding("Shift_JIS").GetByteCount(m_lsTagName[inCount]);
             }
 
             inRtn = m_EgApi.EgMailboxSend(m_EgApi.EGFW.ServiceMboxName, m_EgApi.EGFW.ServiceMboxName, (int)CalraNiaMessNo.EG_INSTANCE_RECORD_FORMAT, bySendBuf);

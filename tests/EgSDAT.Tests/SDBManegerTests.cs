@@ -23,10 +23,16 @@ namespace EgSDAT.Tests
         private readonly string m_srDir = Path.Combine(Path.GetTempPath(), "EgSDAT.Tests." + Guid.NewGuid().ToString("N"));
         private string m_srName;
         private string m_srStore;
+        private string m_srTag1 = "V1";
+        private static readonly Encoding ShiftJis = Encoding.GetEncoding("Shift_JIS");
         /// <summary>
-        /// The format entry of the dataset: Size(2) Number(4) TagCount(1), then for T&lt;n&gt;.V1 and T&lt;n&gt;.V2 length, name, Type, Size.
+        /// The dataset's tags: T&lt;n&gt;.V1 (double; its name after the dot can be set) and T&lt;n&gt;.V2 (int).
         /// </summary>
-        private int FormatSize { get { return 7 + 2 * (1 + m_srName.Length + 3 + 2); } }
+        private string[] DatasetTags { get { return new[] { m_srName + "." + m_srTag1, m_srName + ".V2" }; } }
+        /// <summary>
+        /// The format entry of the dataset: Size(2) Number(4) TagCount(1), then for each tag length, name (Shift_JIS), Type, Size.
+        /// </summary>
+        private int FormatSize { get { return 7 + DatasetTags.Sum(srTag => 1 + ShiftJis.GetByteCount(srTag) + 2); } }
 
         private readonly List<SDBManeger> m_lsStarted = new List<SDBManeger>();
 
@@ -54,9 +60,9 @@ namespace EgSDAT.Tests
             Directory.CreateDirectory(m_srDir);
             File.WriteAllText(srConfig, (srSettings + "\n"
                 + "service {N} {N}.MBOX\n"
-                + "tag {N}.V1 double 1.5\n"
+                + "tag {N}." + m_srTag1 + " double 1.5\n"
                 + "tag {N}.V2 int 7\n"
-                + "dataset {N}.DS {N}.V1 {N}.V2\n"
+                + "dataset {N}.DS {N}." + m_srTag1 + " {N}.V2\n"
                 + "collector {N}.CLCT {N}.DS " + inPeriod + "\n").Replace("{STORE}", m_srStore).Replace("{N}", m_srName));
             Environment.SetEnvironmentVariable("RTEDGE_CONFIG", srConfig);
 
@@ -132,11 +138,11 @@ namespace EgSDAT.Tests
             List<byte> lsData = new List<byte>(BitConverter.GetBytes((ushort)FormatSize));
             lsData.AddRange(BitConverter.GetBytes(inNumber));
             lsData.Add(2);
-            foreach (string srTag in new[] { m_srName + ".V1", m_srName + ".V2" })
+            foreach (string srTag in DatasetTags)
             {
-                lsData.Add((byte)srTag.Length);
-                lsData.AddRange(Encoding.ASCII.GetBytes(srTag));
-                lsData.AddRange(srTag.EndsWith("1") ? new byte[] { 11, 8 } : new byte[] { (byte)edge_API.TAG_TYPE_UDW, 4 });
+                lsData.Add((byte)ShiftJis.GetByteCount(srTag));
+                lsData.AddRange(ShiftJis.GetBytes(srTag));
+                lsData.AddRange(srTag == DatasetTags[0] ? new byte[] { 11, 8 } : new byte[] { (byte)edge_API.TAG_TYPE_UDW, 4 });
             }
             return lsData.ToArray();
         }
@@ -240,9 +246,12 @@ namespace EgSDAT.Tests
         //////////////////////////////////////////////////////////////////////
         // 4. record-format registration
 
-        [Fact]
-        public void First_post_registers_the_format_once_per_file()
+        [Theory]
+        [InlineData("V1")]
+        [InlineData("温度")]     // the name's bytes in Shift_JIS, not its characters, are counted
+        public void First_post_registers_the_format_once_per_file(string srTag1)
         {
+            m_srTag1 = srTag1;
             Start(Settings);
 
             Post(1.5, 7, (uint)(32 + FormatSize + RecordSize));
@@ -261,10 +270,10 @@ namespace EgSDAT.Tests
             m_EgApi.EgTagCreateEx(srFormat, edge_API.TAG_TYPE_UDW, "", "");
             m_EgApi.EgTagWrite(srFormat, -1);
             List<byte> lsMsg = new List<byte> { 4 };
-            foreach (string srTag in new[] { srResult, srFormat, m_srName + ".V1", m_srName + ".V2" })
+            foreach (string srTag in new[] { srResult, srFormat }.Concat(DatasetTags))
             {
-                lsMsg.Add((byte)srTag.Length);
-                lsMsg.AddRange(Encoding.ASCII.GetBytes(srTag));
+                lsMsg.Add((byte)ShiftJis.GetByteCount(srTag));
+                lsMsg.AddRange(ShiftJis.GetBytes(srTag));
             }
             lsMsg.InsertRange(0, BitConverter.GetBytes(CalraNiaMessNo.EG_INSTANCE_RECORD_FORMAT).Concat(BitConverter.GetBytes((ushort)(lsMsg.Count + 2))));
             Send(CalraNiaMessNo.EG_INSTANCE_RECORD_FORMAT, lsMsg.ToArray());
