@@ -820,6 +820,11 @@ namespace CalraNia
         }
         public string GetNextFileName()
         {
+            //-- 名前は秒までなので、既存ファイルと重なる間は次の秒を待つ
+            while (m_SDBList.Exists(clSDBItem => clSDBItem.FileName == DateTime.Now.ToString("yyyyMMddHHmmss") + SDBItem.Ext))
+            {
+                Thread.Sleep(10);
+            }
             return DateTime.Now.ToString("yyyyMMddHHmmss") + SDBItem.Ext;
         }
         private void AddHeaderFormatNumber()
@@ -945,7 +950,8 @@ namespace CalraNia
         }
         public int AddRecord(byte[] byRecordBinary, int inRecordOffset, int inRecordLength)
         {
-            ChangeFile(inRecordLength);
+            //-- 先に書く未設定のレコードフォーマット分も空きを見る
+            ChangeFile(inRecordLength + m_Record.Where(clRecFmt => false == clRecFmt.Configure && BitConverter.ToInt32(byRecordBinary, inRecordOffset + 2) == clRecFmt.Number).Sum(clRecFmt => clRecFmt.Size));
             int inRecordCount = 0;
             while (inRecordCount < m_Record.Count)
             {
@@ -1178,6 +1184,8 @@ namespace CalraNia
             catch (Exception e)
             {
                 edge_FW._C_EgFW_PrintLog(ServiceRealName, edge_FW.EG_LOG_WRN, "Failed: " + srDesc + " 0x" + e.HResult.ToString("X8"));
+                //-- 停止指示でなければ受信を続ける
+                if (false == cancelToken.IsCancellationRequested) ThreadCollector(cancelToken);
             }
         }
 
