@@ -951,7 +951,8 @@ namespace CalraNia
         public int AddRecord(byte[] byRecordBinary, int inRecordOffset, int inRecordLength)
         {
             //-- 先に書く未設定のレコードフォーマット分も空きを見る
-            ChangeFile(inRecordLength + m_Record.Where(clRecFmt => false == clRecFmt.Configure && BitConverter.ToInt32(byRecordBinary, inRecordOffset + 2) == clRecFmt.Number).Sum(clRecFmt => clRecFmt.Size));
+            ChangeFile(inRecordLength + m_Record.Where(clRecFmt => false == clRecFmt.Configure && BitConverter.ToInt32(byRecordBinary, inRecordOffset + 2) == clRecFmt.Number)
+                                                .Sum(clRecFmt => clRecFmt.Size));
             int inRecordCount = 0;
             while (inRecordCount < m_Record.Count)
             {
@@ -1214,15 +1215,19 @@ namespace CalraNia
 
             m_dwCreateCount++;
 
+            //-- タグ名称(Shift_JIS)
+            SDBTagName clTag_Result = new SDBTagName(szTag_Result);
+            SDBTagName clTag_Format = new SDBTagName(szTag_Format);
+
             //-- KikanBase
             ushort woDataSize = 0;
             woDataSize += 2; // Length
             woDataSize ++; // Number(NumTags)
             //-- sz_TagResult, sz_TagFormat
             woDataSize ++; // Length Byte
-            woDataSize += (ushort)Encoding.GetEncoding("Shift_JIS").GetByteCount(szTag_Result);
+            woDataSize += clTag_Result.Size;
             woDataSize ++; // Length Byte
-            woDataSize += (ushort)Encoding.GetEncoding("Shift_JIS").GetByteCount(szTag_Format);
+            woDataSize += clTag_Format.Size;
 
             //-- Dataset
             edge_API.TDSLINK stDsLink = new edge_API.TDSLINK();
@@ -1237,7 +1242,7 @@ namespace CalraNia
                 m_lsTagName.Add(stDsLink.pTagName);
                 m_lsTagOffs.Add(stDsLink.offset);
                 woDataSize++; // Length Byte
-                woDataSize += (ushort)Encoding.GetEncoding("Shift_JIS").GetByteCount(stDsLink.pTagName);
+                woDataSize += new SDBTagName(stDsLink.pTagName).Size;
                 //-- Size
                 object obSize = new object();
                 m_EgApi.EgTagGetProperty(stDsLink.pTagName, edge_API.TAG_PROP_SIZE, ref obSize);
@@ -1256,7 +1261,7 @@ namespace CalraNia
                     m_lsTagName.Add(stDsLink.pTagName);
                     m_lsTagOffs.Add(stDsLink.offset);
                     woDataSize++; // Length Byte
-                    woDataSize += (ushort)Encoding.GetEncoding("Shift_JIS").GetByteCount(stDsLink.pTagName);
+                    woDataSize += new SDBTagName(stDsLink.pTagName).Size;
                     //-- Size
                     obSize = new object();
                     m_EgApi.EgTagGetProperty(stDsLink.pTagName, edge_API.TAG_PROP_SIZE, ref obSize);
@@ -1282,20 +1287,21 @@ namespace CalraNia
 
             bySendBuf[woOffset] = (byte)(2 + m_lsTagName.Count);
             woOffset++;
-            bySendBuf[woOffset] = (byte)Encoding.GetEncoding("Shift_JIS").GetByteCount(szTag_Result);
+            bySendBuf[woOffset] = clTag_Result.Size;
             woOffset++;
-            Array.Copy(Encoding.GetEncoding("Shift_JIS").GetBytes(szTag_Result), 0, bySendBuf, woOffset, Encoding.GetEncoding("Shift_JIS").GetByteCount(szTag_Result));
-            woOffset += (byte)Encoding.GetEncoding("Shift_JIS").GetByteCount(szTag_Result);
-            bySendBuf[woOffset] = (byte)Encoding.GetEncoding("Shift_JIS").GetByteCount(szTag_Format);
+            Array.Copy(clTag_Result.Val, 0, bySendBuf, woOffset, clTag_Result.Size);
+            woOffset += clTag_Result.Size;
+            bySendBuf[woOffset] = clTag_Format.Size;
             woOffset++;
-            Array.Copy(Encoding.GetEncoding("Shift_JIS").GetBytes(szTag_Format), 0, bySendBuf, woOffset, Encoding.GetEncoding("Shift_JIS").GetByteCount(szTag_Format));
-            woOffset += (byte)Encoding.GetEncoding("Shift_JIS").GetByteCount(szTag_Format);
+            Array.Copy(clTag_Format.Val, 0, bySendBuf, woOffset, clTag_Format.Size);
+            woOffset += clTag_Format.Size;
             for (int inCount = 0; inCount < m_lsTagName.Count; inCount++)
             {
-                bySendBuf[woOffset] = (byte)Encoding.GetEncoding("Shift_JIS").GetByteCount(m_lsTagName[inCount]);
+                SDBTagName clTagName = new SDBTagName(m_lsTagName[inCount]);
+                bySendBuf[woOffset] = clTagName.Size;
                 woOffset++;
-                Array.Copy(Encoding.GetEncoding("Shift_JIS").GetBytes(m_lsTagName[inCount]), 0, bySendBuf, woOffset, Encoding.GetEncoding("Shift_JIS").GetByteCount(m_lsTagName[inCount]));
-                woOffset += (byte)Encoding.GetEncoding("Shift_JIS").GetByteCount(m_lsTagName[inCount]);
+                Array.Copy(clTagName.Val, 0, bySendBuf, woOffset, clTagName.Size);
+                woOffset += clTagName.Size;
             }
 
             inRtn = m_EgApi.EgMailboxSend(m_EgApi.EGFW.ServiceMboxName, m_EgApi.EGFW.ServiceMboxName, (int)CalraNiaMessNo.EG_INSTANCE_RECORD_FORMAT, bySendBuf);
