@@ -590,7 +590,7 @@ namespace CalraNia
                 }
 
                 srTagName = "TagCreate " + m_clTagName.TotalRecTime;
-                inRet = m_EgApi.EgTagCreateEx(m_clTagName.TotalRecTime, 11, "", "");
+                inRet = m_EgApi.EgTagCreateEx(m_clTagName.TotalRecTime, edge_API.TAG_TYPE_DBL, "", "");
                 if (0 != inRet)
                 {
                     edge_FW._C_EgFW_PrintLog(ServiceRealName, edge_FW.EG_LOG_ERR, "Failed: " + srTagName + " 0x" + inRet.ToString("X8"));
@@ -664,11 +664,11 @@ namespace CalraNia
             {
                 edge_FW._C_EgFW_PrintLog(ServiceRealName, edge_FW.EG_LOG_WRN, "Failed: " + srTagName + " 0x" + inRet.ToString("X8"));
                 m_EgApi.EgTagCreateEx(m_clTagName.FragmentSize, edge_API.TAG_TYPE_SDW, "", "EgSDAT FragmentSize");
-                FragmentSize = 536870912L;
+                FragmentSize = SDBCONST.FRAGMENT_SIZE;
                 m_EgApi.EgTagWrite(m_clTagName.FragmentSize, FragmentSize);
             }
 
-            long loMin = 1024L;
+            long loMin = SDBCONST.MIN_FRAGMENT_SIZE;
             if(loMin > FragmentSize)
             {
                 edge_FW._C_EgFW_PrintLog(ServiceRealName, edge_FW.EG_LOG_WRN, "Change value: " + m_clTagName.FragmentSize + " " + FragmentSize + " -> " + loMin);
@@ -697,11 +697,11 @@ namespace CalraNia
             {
                 edge_FW._C_EgFW_PrintLog(ServiceRealName, edge_FW.EG_LOG_WRN, "Failed: " + srTagName + " 0x" + inRet.ToString("X8"));
                 m_EgApi.EgTagCreateEx(m_clTagName.CapacitySize, edge_API.TAG_TYPE_SDW, "", "EgSDAT CapacitySize");
-                CapacitySize = 4294967296L;
+                CapacitySize = SDBCONST.CAPACITY_SIZE;
                 m_EgApi.EgTagWrite(m_clTagName.CapacitySize, CapacitySize);
             }
 
-            long loMin = FragmentSize * 2;
+            long loMin = FragmentSize * SDBCONST.MIN_CAPACITY_RATE;
             if(loMin > CapacitySize)
             {
                 edge_FW._C_EgFW_PrintLog(ServiceRealName, edge_FW.EG_LOG_WRN, "Change value: " + m_clTagName.CapacitySize + " " + CapacitySize + " -> " + loMin);
