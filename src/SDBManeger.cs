@@ -166,7 +166,6 @@ namespace CalraNia
             byte byLength;
             bool boConfigure;
 
-            ushort wk;
             ushort woLength;
             bool boSend;
 
@@ -225,25 +224,25 @@ namespace CalraNia
                         int inNumber = 0;
                         object obType = new object();
                         object obSize = new object();
-                        ushort woOffset = (ushort)edge_FW.MSG_DATA_START;
+                        ushort woOffset = edge_FW.MSG_DATA_START;
                         SDBRecordFormat NewRecordFormat = new SDBRecordFormat();
                         NewRecordFormat.Init((byte) (paramArray[woOffset] - 2));
                         NewRecordFormat.Number = m_SDBList[m_SDBList.Count - 1].FileHeader.FormatNumber;
-                        woOffset += (ushort)1;
+                        woOffset += 1;
 
                         byLength = paramArray[woOffset];
-                        woOffset += (ushort)1;
+                        woOffset += 1;
                         string TagResult = Encoding.GetEncoding("Shift_JIS").GetString(paramArray, woOffset, byLength);
                         woOffset += byLength;
                         byLength = paramArray[woOffset];
-                        woOffset += (ushort)1;
+                        woOffset += 1;
                         string TagFormat = Encoding.GetEncoding("Shift_JIS").GetString(paramArray, woOffset, byLength);
                         woOffset += byLength;
 
                         for (int tagcount = 0; tagcount < NewRecordFormat.TagCount; tagcount++)
                         {
                             byLength = paramArray[woOffset];
-                            woOffset += (ushort)1;
+                            woOffset += 1;
                             string TagName = Encoding.GetEncoding("Shift_JIS").GetString(paramArray, woOffset, byLength);
                             GetTagProperty(TagName, edge_API.TAG_PROP_TYPE, ref obType);
                             GetTagProperty(TagName, edge_API.TAG_PROP_SIZE, ref obSize);
@@ -309,8 +308,7 @@ namespace CalraNia
                         }
                         if (boSend)
                         {
-                            wk = 4;
-                            woLength = BitConverter.ToUInt16(paramArray, wk);
+                            woLength = BitConverter.ToUInt16(paramArray, 4);
                             if (0 == woLength)
                             {
                                 boSend = false;
@@ -401,8 +399,7 @@ namespace CalraNia
             int inRet;
 
             //-- EGFW初期化
-            edge_API.EDGECONFIG stEgConfig = new edge_API.EDGECONFIG();
-            stEgConfig = m_EgApi.EDGE_CONFIG_DEFAULT;
+            edge_API.EDGECONFIG stEgConfig = m_EgApi.EDGE_CONFIG_DEFAULT;
             stEgConfig.mInstMessFunc = MsgHandler;  //サービスが常時かつ個別に受け取るメッセージを受信する関数の登録
             inRet = m_EgApi.EgInit(stEgConfig);
             if (0 != inRet)
@@ -1304,7 +1301,7 @@ namespace CalraNia
                 woOffset += clTagName.Size;
             }
 
-            inRtn = m_EgApi.EgMailboxSend(m_EgApi.EGFW.ServiceMboxName, m_EgApi.EGFW.ServiceMboxName, (int)CalraNiaMessNo.EG_INSTANCE_RECORD_FORMAT, bySendBuf);
+            inRtn = m_EgApi.EgMailboxSend(m_EgApi.EGFW.ServiceMboxName, m_EgApi.EGFW.ServiceMboxName, CalraNiaMessNo.EG_INSTANCE_RECORD_FORMAT, bySendBuf);
             if (0 != inRtn)
             {
                 return -4;
@@ -1376,7 +1373,7 @@ namespace CalraNia
                 Array.Copy(aryByte, 0, bySendBuf, woOffset, m_lsTagSize[inCount]);
                 woOffset += m_lsTagSize[inCount];
             }
-            inRtn = m_EgApi.EgMailboxSend(m_EgApi.EGFW.ServiceMboxName, m_EgApi.EGFW.ServiceMboxName, (int)CalraNiaMessNo.EG_COLLECTOR_POST, bySendBuf);
+            inRtn = m_EgApi.EgMailboxSend(m_EgApi.EGFW.ServiceMboxName, m_EgApi.EGFW.ServiceMboxName, CalraNiaMessNo.EG_COLLECTOR_POST, bySendBuf);
 
             return inRtn;
         }
