@@ -1356,8 +1356,7 @@ namespace CalraNia
             Array.Copy(BitConverter.GetBytes(woDataSize), 0, bySendBuf, woOffset, 2);
             woOffset += 2;
 
-            int inTagBranch = m_inTagFormatVal;
-            Array.Copy(BitConverter.GetBytes(inTagBranch), 0, bySendBuf, woOffset, 4);
+            Array.Copy(BitConverter.GetBytes(m_inTagFormatVal), 0, bySendBuf, woOffset, 4);
             woOffset += 4;
 
             byte[] aryByte = new Byte[128];
