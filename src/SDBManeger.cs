@@ -766,7 +766,7 @@ namespace CalraNia
         /// タグプロパティ値取得
         /// </summary>
         /// <param name="srPropName">プロパティ名</param>
-        /// <param name="FormatParam">プロパティ値</param>
+        /// <param name="obVal">プロパティ値</param>
         /// <returns>EG_RET_OK:OK、EG_RET_NG:NG</returns>
         public int GetTagProperty(string srTagName, string srPropName, ref object obVal)
         {
@@ -1272,12 +1272,12 @@ namespace CalraNia
             }
 
             //-- KikanEvent Message
-            ushort wo_MsgSize = (ushort)(4 + woDataSize);
-            byte[] bySendBuf = new byte[wo_MsgSize];
+            ushort woMsgSize = (ushort)(4 + woDataSize);
+            byte[] bySendBuf = new byte[woMsgSize];
             ushort woOffset = 0;
-            uint woMsgNo = CalraNiaMessNo.EG_INSTANCE_RECORD_FORMAT;
+            uint dwMsgNo = CalraNiaMessNo.EG_INSTANCE_RECORD_FORMAT;
 
-            Array.Copy(BitConverter.GetBytes(woMsgNo), 0, bySendBuf, woOffset, 4);
+            Array.Copy(BitConverter.GetBytes(dwMsgNo), 0, bySendBuf, woOffset, 4);
             woOffset += 4;
             Array.Copy(BitConverter.GetBytes(woDataSize), 0, bySendBuf, woOffset, 2);
             woOffset += 2;
@@ -1307,15 +1307,15 @@ namespace CalraNia
                 return -4;
             }
 
-            int new_inTagResultVal = 0;
+            int inTagResultVal = 0;
             int inWaitTime = 100; //== 最大10秒調整する。
             while (true)
             {
                 object obValue = new object();
                 m_EgApi.EgTagRead(szTag_Result, ref obValue);
-                new_inTagResultVal = (int)obValue;
+                inTagResultVal = (int)obValue;
 
-                if (0 != new_inTagResultVal) break;
+                if (0 != inTagResultVal) break;
 
                 inWaitTime--;
                 if (0 >= inWaitTime)
@@ -1326,7 +1326,7 @@ namespace CalraNia
                 Thread.Sleep(100);
             }
 
-            if (1 == new_inTagResultVal)
+            if (1 == inTagResultVal)
             {
                 object obValue = new object();
                 m_EgApi.EgTagRead(szTag_Format, ref obValue);
@@ -1334,7 +1334,7 @@ namespace CalraNia
             }
             else
             {
-                inRtn = new_inTagResultVal;
+                inRtn = inTagResultVal;
             }
             return inRtn;
         }
@@ -1349,8 +1349,8 @@ namespace CalraNia
             byte[] bySendBuf = new byte[woMsgSize];
             ushort woOffset = 0;
 
-            uint woMsgNo = CalraNiaMessNo.EG_COLLECTOR_POST;
-            Array.Copy(BitConverter.GetBytes(woMsgNo), 0, bySendBuf, woOffset, 4);
+            uint dwMsgNo = CalraNiaMessNo.EG_COLLECTOR_POST;
+            Array.Copy(BitConverter.GetBytes(dwMsgNo), 0, bySendBuf, woOffset, 4);
             woOffset += 4;
             ushort woDataSize = (ushort)(woMsgSize - 4);
             Array.Copy(BitConverter.GetBytes(woDataSize), 0, bySendBuf, woOffset, 2);
