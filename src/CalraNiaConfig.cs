@@ -7,10 +7,6 @@ namespace CalraNia
     // SERVICE.PROGNAME.Live
     public class CalraNiaIndName
     {
-        /// <summary>
-        /// Every name field in this class holds "" until the constructor runs, and the constructor
-        /// always overwrites all four.
-        /// </summary>
         private string m_srStatus = "";  // int
         private string m_srRun    = "";  // boolean
         private string m_srError  = "";  // boolean
@@ -22,8 +18,6 @@ namespace CalraNia
         //////////////////////////////////////////////////////////////////////
         public CalraNiaIndName(string srMyName)
         {
-            // Names follow "SERVICE.<name>.<suffix>"; with name "REC" this gives
-            // "SERVICE.REC.Status". A null name concatenates as empty, giving "SERVICE..Status".
             m_srStatus = "SERVICE." + srMyName + ".Status";
             m_srRun    = "SERVICE." + srMyName + ".Run"   ;
             m_srError  = "SERVICE." + srMyName + ".Error" ;
@@ -71,10 +65,6 @@ namespace CalraNia
     // SERVICE.PROGNAME.StorePath         string
     public class CalraNiaTagName
     {
-        /// <summary>
-        /// Only this field is initialised here; the rest stay null until the constructor assigns
-        /// them.
-        /// </summary>
         private string m_srLastErr = "";
         public string LastErr           { get { return m_srLastErr;           } }
         private string m_srAutoRun;
@@ -143,13 +133,7 @@ namespace CalraNia
     public class CalraNiaTagVal
     {
         public int     m_inLastErr          = 0;
-        /// <summary>
-        /// AutoRun starts as true, so the published value is on unless something clears it.
-        /// </summary>
         public bool    m_boAutoRun          = true;
-        /// <summary>
-        /// Without initialisers these take the field defaults, 0 and 0.0.
-        /// </summary>
         public int     m_inMeasureCount     ;
         public double  m_doTotalRecTime     ;
         ////////////////////////////////////////////////////////////////////// 
@@ -161,9 +145,6 @@ namespace CalraNia
     //////////////////////////////////////////////////////////////////////
     public static class SDBCONST
     {
-        /// <summary>
-        /// 1 &lt;&lt; 29 is 536,870,912 bytes; the int shift result fits and widens to long.
-        /// </summary>
         public const long   FRAGMENT_SIZE        = (1 << 29);       /* 分段(fragment)預設大小 0.50GB */
         public const long   MIN_FRAGMENT_SIZE    = (1 << 10);       /* 分段(fragment)最小 1K Bytes */
         /// <summary>
