@@ -142,7 +142,7 @@ namespace EgSDAT.Tests
             {
                 lsData.Add((byte)ShiftJis.GetByteCount(srTag));
                 lsData.AddRange(ShiftJis.GetBytes(srTag));
-                lsData.AddRange(srTag == DatasetTags[0] ? new byte[] { 11, 8 } : new byte[] { (byte)edge_API.TAG_TYPE_UDW, 4 });
+                lsData.AddRange(srTag == DatasetTags[0] ? new byte[] { (byte)edge_API.TAG_TYPE_DBL, 8 } : new byte[] { (byte)edge_API.TAG_TYPE_UDW, 4 });
             }
             return lsData.ToArray();
         }
