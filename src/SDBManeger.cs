@@ -947,13 +947,13 @@ namespace CalraNia
         }
         public int AddRecord(byte[] byRecordBinary, int inRecordOffset, int inRecordLength)
         {
+            int inFormat = BitConverter.ToInt32(byRecordBinary, inRecordOffset + 2);
             //-- 先に書く未設定のレコードフォーマット分も空きを見る
-            ChangeFile(inRecordLength + m_Record.Where(clRecFmt => false == clRecFmt.Configure && BitConverter.ToInt32(byRecordBinary, inRecordOffset + 2) == clRecFmt.Number)
+            ChangeFile(inRecordLength + m_Record.Where(clRecFmt => false == clRecFmt.Configure && inFormat == clRecFmt.Number)
                                                 .Sum(clRecFmt => clRecFmt.Size));
             int inRecordCount = 0;
             while (inRecordCount < m_Record.Count)
             {
-                int inFormat = BitConverter.ToInt32(byRecordBinary, inRecordOffset + 2);
                 if(inFormat == m_Record[inRecordCount].Number)
                 {
                     if (false == m_Record[inRecordCount].Configure)
